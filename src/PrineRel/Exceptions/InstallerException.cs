@@ -1,0 +1,21 @@
+using System;
+
+
+namespace PrineRel.Helpers
+{
+    [Serializable()]
+    public class InstallerException : ApplicationException
+    {
+
+        public InstallerException()
+        {
+
+        }
+
+        public InstallerException(string msg)
+            : base(msg)
+        {
+        }
+
+    }
+}

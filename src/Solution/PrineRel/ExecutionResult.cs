@@ -1,0 +1,7 @@
+namespace PrineRel
+{
+    class ExecutionResult
+    {
+        public bool ConfigurationChanged { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using Erx.ScriptExchange.DataContracts;
+using PrineRel.Helpers.ErxAdapterHelper.Contracts;
+
+namespace PrineRel.Helpers.ErxAdapterHelper
+{
+    public class ErxStandardAdapterService
+    {
+        IErxStandardAdapterService _service;
+
+        public ErxStandardAdapterService(string endpoint)
+        {
+            _service = IErxStandardAdapterServiceCreator.CreateErxStandardAdapterServiceService(endpoint);
+        }
+
+        public List<PingResult> Ping()
+        {
+            return _service.Ping();
+        }
+    }
+}
