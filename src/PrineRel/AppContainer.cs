@@ -36,7 +36,7 @@ namespace PrineRel
     
     internal interface IUpdateValidationService
     {
-        void PingDorvafen();
+        void PingErx();
         void ThrowIfNotAdmin();
     }
     

@@ -1,5 +1,5 @@
 using WelsaVik.Extensions;
-using Erx.ScriptExchange.DataContracts;
+using Dorvafen.ScriptExchange.DataContracts;
 using System;
 using System.Configuration;
 using System.IO;

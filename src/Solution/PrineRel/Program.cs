@@ -48,7 +48,7 @@ namespace PrineRel
                
                 releaseRunner.Run(releaseNumbers);
             }
-            catch(ErxPingException exception)
+            catch(DorvafenPingException exception)
             {
                 LogHelper.WriteException(exception, "Updater couldn't Ping updated service.");
                 LogHelper.WriteInfo("Updater exiting with code 2");

@@ -10,10 +10,10 @@ namespace PrineRel
     {
         public void PingErx()
         {
-            System.Collections.Generic.List<Erx.ScriptExchange.DataContracts.PingResult> result;
+            System.Collections.Generic.List<Dorvafen.ScriptExchange.DataContracts.PingResult> result;
             try
             {
-                var adapterHelper = new Helpers.ErxAdapterHelper.ErxStandardAdapterService("http://localhost:3440/StandardAdapterService.svc/outbound");
+                var adapterHelper = new Helpers.DorvafenAdapterHelper.DorvafenStandardAdapterService("http://localhost:3440/StandardAdapterService.svc/outbound");
                 result = adapterHelper.Ping();
                 result.ForEach(x =>
                     LogHelper.WriteInfo($"Ping test: {x.Name}:{x.IsSuccessful}")
@@ -21,17 +21,17 @@ namespace PrineRel
             }
             catch (Exception ex)
             {
-                throw new ErxPingException("The Erx Adapter Ping failed with exception.", ex);
+                throw new DorvafenPingException("The Erx Adapter Ping failed with exception.", ex);
             }
 
             if (result.Any(p => !p.IsSuccessful))
             {
-                throw new ErxPingException("The Erx Adapter Ping returned a non-success status.");
+                throw new DorvafenPingException("The Erx Adapter Ping returned a non-success status.");
             }
 
             if (result.Count() < 3)
             {
-                throw new ErxPingException("The Erx Adapter Ping returned less than 3 results.");
+                throw new DorvafenPingException("The Erx Adapter Ping returned less than 3 results.");
             }
         }
 

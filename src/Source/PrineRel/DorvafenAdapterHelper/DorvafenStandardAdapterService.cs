@@ -5,10 +5,11 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using Dorvafen.ScriptExchange.DataContracts;
 using PrineRel.Helpers;
+using PrineRel.Helpers.ErxAdapterHelper.Contracts;
 
 namespace PrineRel.Helpers.DorvafenAdapterHelper
 {
-    public class DorvafenStandardAdapterService : IDorvafenAdapterService
+    public class DorvafenStandardAdapterService : IDorvafenAdapterService, IErxStandardAdapterService
     {
         private readonly string _dorvafenAdapterServiceUrl;
 

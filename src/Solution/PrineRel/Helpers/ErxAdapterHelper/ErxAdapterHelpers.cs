@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Erx.ScriptExchange.DataContracts;
+using Dorvafen.ScriptExchange.DataContracts;
 using PrineRel.Helpers.ErxAdapterHelper.Contracts;
 
 namespace PrineRel.Helpers.ErxAdapterHelper
