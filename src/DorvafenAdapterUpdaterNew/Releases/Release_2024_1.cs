@@ -33,7 +33,7 @@ namespace PrineRel.Releases
 
         private const string certificate_SubjectName = "gateway.example :0000000000";
 
-        private const string CertsDorvafenComAuCer = @"Certs\gateway.example.cer";
+        private static readonly string CertsDorvafenComAuCer = Path.Combine("Certs", "gateway.example.cer");
         #endregion
 
         public string Number => "4.3.0.0";
@@ -124,7 +124,7 @@ namespace PrineRel.Releases
         {
             var behaviorsSection = (BehaviorsSection)configuration.GetSection("system.serviceModel/behaviors");
 
-            foreach (EndpointBehaviorElement endpointBehavior in behaviorsSection.EndpointBehaviors)
+            foreach (EndpointBehaviorElement endpointBehavior in behaviorsSection.EndpointBehaviors.Cast<EndpointBehaviorElement>().ToList())
             {
                 bool targetBehavior = false;
                 foreach (BehaviorExtensionElement behaviorElement in endpointBehavior)
@@ -172,7 +172,7 @@ namespace PrineRel.Releases
         {
             var clientSection = (ClientSection)configuration.GetSection("system.serviceModel/client");
 
-            foreach (ChannelEndpointElement endpoint in clientSection.Endpoints)
+            foreach (ChannelEndpointElement endpoint in clientSection.Endpoints.Cast<ChannelEndpointElement>().ToList())
             {
                 if (endpoint.Address.Host.Contains(hostName))
                 {
@@ -205,7 +205,7 @@ namespace PrineRel.Releases
                 Name = endpointName_DorvafenGateway_Secure_2024
             };
 
-            channelEndpointElement.Identity.Dns.Value = certificate_SubjectName;
+            channelEndpointElement.Identity.Dns.ElementInformation.Properties["value"].Value = certificate_SubjectName;
 
             clientSection.Endpoints.Add(channelEndpointElement);
         }
@@ -336,7 +336,7 @@ namespace PrineRel.Releases
 
         private string GetNetInstallerFilePath()
         {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"NetFrameworkInstaller\ndp472-kb4054530-x86-x64-allos-enu.exe");
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetFrameworkInstaller", "ndp472-kb4054530-x86-x64-allos-enu.exe");
         }
     }
 }

@@ -23,7 +23,7 @@ namespace PrineRel
 
         public string GetDirectory(IRelease release)
         {
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eRxPackages" + @"\" + release.Number);
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eRxPackages", release.Number);
         }
     }
 }
