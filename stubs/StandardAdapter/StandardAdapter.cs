@@ -43,7 +43,7 @@ namespace Erx.ScriptExchangeAdapter.StandardAdapter
         private static List<PingResult> CheckGateway(string prefix)
         {
             var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            var bindingName = configuration.AppSettings.Settings["DorvafenAdapter.DorvafenGatewayBindingName"]?.Value ?? "";
+            var bindingName = configuration.AppSettings.Settings["DorvafenAdapter.DorvafenGatewayBindingName"].Value;
             var bindings = (BindingsSection)configuration.GetSection("system.serviceModel/bindings");
             var behaviors = (BehaviorsSection)configuration.GetSection("system.serviceModel/behaviors");
             var endpoint = ((ClientSection)configuration.GetSection("system.serviceModel/client")).Endpoints

@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceProcess;
-using System.Text.RegularExpressions;
 
 namespace System.Management
 {
@@ -18,14 +17,10 @@ namespace System.Management
 
         public List<ManagementObject> Get()
         {
-            var match = Regex.Match(queryString, @"^SELECT \* FROM Win32_Service WHERE DisplayName = '(.*)'$", RegexOptions.IgnoreCase);
-            if (!match.Success)
-            {
-                throw new NotSupportedException("Query not supported: " + queryString);
-            }
-
+            // SELECT * FROM Win32_Service WHERE DisplayName = '<display name>'
+            var displayName = queryString.Split('\'')[1];
             return ServiceController.GetServices()
-                .Where(s => s.ServiceName == match.Groups[1].Value)
+                .Where(s => s.ServiceName == displayName)
                 .Select(s => new ManagementObject(s.ImagePath))
                 .ToList();
         }

@@ -61,7 +61,7 @@ namespace System.ServiceProcess
 
         public void Start()
         {
-            var imagePath = ImagePath.Trim();
+            var imagePath = ImagePath;
             var fileEnd = imagePath.StartsWith("\"") ? imagePath.IndexOf('"', 1) + 1 : imagePath.Length;
             var process = Process.Start(new ProcessStartInfo(imagePath.Substring(0, fileEnd).Trim('"'), imagePath.Substring(fileEnd))
             {
