@@ -214,6 +214,12 @@ namespace PrineRel.Tests
             Assert.Contains("Starting " + StoreAndForwardServiceName, log);
             Assert.Equal(ServiceControllerStatus.Running, Service(StoreAndForwardServiceName).Status);
             Assert.Equal(ServiceControllerStatus.Running, Service(AdapterServiceName).Status);
+
+            // Without the setting, Store & Forward is not started.
+            File.WriteAllText(AdapterConfig, File.ReadAllText(AdapterConfig).Replace("<add key=\"StoreAndForward.Enabled\" value=\"true\" />", ""));
+            Assert.Equal(0, Run(""));
+            Assert.Contains("StoreAndForward.Enabled is not true. Skipping this service.", log);
+            Assert.Equal(ServiceControllerStatus.Stopped, Service(StoreAndForwardServiceName).Status);
         }
 
         [Fact]

@@ -45,7 +45,8 @@ namespace PrineRel.Helpers
                     RedirectStandardError = true,
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
-                    UserName = userName
+                    UserName = userName,
+                    PasswordInClearText = userPassword
                 },
                 EnableRaisingEvents = true
             })

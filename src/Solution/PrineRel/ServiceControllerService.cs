@@ -40,7 +40,7 @@ namespace PrineRel
                
             var storeAndForwardCfg = configuration.AppSettings.Settings["StoreAndForward.Enabled"];
 
-            if (  storeAndForwardCfg.Value.Trim().ToLower()  == "true")
+            if (  storeAndForwardCfg?.Value.Trim().ToLower()  == "true")
             {
                 LogHelper.WriteWarning("StoreAndForward.Enabled is true.");
                 activeServiceNames.Add(StandardAdapterStoreAndForwardServiceName);
