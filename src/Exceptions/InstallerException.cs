@@ -1,7 +1,7 @@
 using System;
 
 
-namespace PrineRel.Helpers
+namespace PrineRel.Exceptions
 {
     [Serializable()]
     public class InstallerException : ApplicationException

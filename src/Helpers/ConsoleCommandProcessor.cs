@@ -28,11 +28,11 @@ namespace PrineRel.Helpers
                 }
             };
         }
-        public virtual int ExecuteCommandLineInBackgroundAsync(string strCommand, string strCommandParameters = "")
+        public virtual int ExecuteCommandLineInBackground(string strCommand, string strCommandParameters = "")
         {
-            return ExecuteCommandLineInBackgroundAsync(strCommand, strCommandParameters, null, null, true);
+            return ExecuteCommandLineInBackground(strCommand, strCommandParameters, null, null, true);
         }
-        public virtual int ExecuteCommandLineInBackgroundAsync(string strCommand, string strCommandParameters, string userName, string userPassword,
+        public virtual int ExecuteCommandLineInBackground(string strCommand, string strCommandParameters, string userName, string userPassword,
                                                                     bool hideWindow = true)
         {
             using (Process process = new Process

@@ -34,9 +34,9 @@ namespace PrineRel.Helpers
             _adapterLog.Error(ex.Message, ex);
         }
 
-        public static void WriteException(Exception ex, string extaInfo)
+        public static void WriteException(Exception ex, string extraInfo)
         {
-            _adapterLog.Error(extaInfo, ex);
+            _adapterLog.Error(extraInfo, ex);
         }
 
         public static void WriteTiming(string operation, string subject, TimeSpan ts)

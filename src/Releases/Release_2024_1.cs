@@ -99,7 +99,7 @@ namespace PrineRel.Releases
                 {
                     LogHelper.WriteWarning("Starting: Installing .Net Framework 4.7.2");
                     LogHelper.WriteWarning("This might take a couple of minutes. Please wait.");
-                    var exitCode = consoleProcessor.ExecuteCommandLineInBackgroundAsync(filePath, "/q /norestart");
+                    var exitCode = consoleProcessor.ExecuteCommandLineInBackground(filePath, "/q /norestart");
                     if (exitCode != 0)
                     {
                         throw new NetFrameworkInstallationException($".Net Framework 4.7.2 Installer finished with the code {exitCode}");

@@ -10,7 +10,7 @@ namespace PrineRel.Helpers.ErxAdapterHelper
 
         public ErxStandardAdapterService(string endpoint)
         {
-            _service = IErxStandardAdapterServiceCreator.CreateErxStandardAdapterServiceService(endpoint);
+            _service = ErxStandardAdapterServiceCreator.CreateErxStandardAdapterService(endpoint);
         }
 
         public List<PingResult> Ping()

@@ -2,9 +2,9 @@ using PrineRel.Helpers.DorvafenAdapterHelper;
 
 namespace PrineRel.Helpers.ErxAdapterHelper.Contracts
 {
-    public static class IErxStandardAdapterServiceCreator
+    public static class ErxStandardAdapterServiceCreator
     {
-        public static IErxStandardAdapterService CreateErxStandardAdapterServiceService(string endpoint)
+        public static IErxStandardAdapterService CreateErxStandardAdapterService(string endpoint)
         {
             return new DorvafenStandardAdapterService(endpoint);
         }
